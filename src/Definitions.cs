@@ -249,6 +249,7 @@ namespace REDOX
             Dictionary<string, string> sheetdefs = new Dictionary<string, string>();
 
             ZipEntry entry = null;
+            Files.Clear();
 
             ZipFile zf = ZipFile.Read(FilePath);
             foreach (ZipEntry e in zf)
@@ -316,7 +317,7 @@ namespace REDOX
                             ssxdoc.XmlResolver = null;
                             ssxdoc.LoadXml(xml);
 
-                            XmlNodeList nodeSStrings = ssxdoc.GetElementsByTagName("t");
+                            XmlNodeList nodeSStrings = ssxdoc.GetElementsByTagName("si");
 
                             long index = 0;
 

@@ -82,5 +82,26 @@ namespace REDOX.Tests
 
             Assert.Empty(dt.Columns);
         }
+
+        [Fact]
+        public void OneApplicationOpensTwoWorkbooks()
+        {
+            Application app = new Application();
+            Workbook first = app.OpenWorkbook(Book("<si><t>a</t></si>", "One", Sheet("A1:A1", "")));
+            Workbook second = app.OpenWorkbook(Book("<si><t>b</t></si>", "Two", Sheet("A1:A1", "")));
+
+            Assert.Equal(new[] { "One" }, first.Worksheets.Keys);
+            Assert.Equal(new[] { "Two" }, second.Worksheets.Keys);
+            Assert.Equal("b", second.SharedStrings["0"]);
+        }
+
+        [Fact]
+        public void SharedStringOfSeveralRunsIsOneString()
+        {
+            string rows = "<row><c r=\"A1\" t=\"s\"><v>0</v></c></row><row><c r=\"A2\" t=\"s\"><v>1</v></c></row>";
+            DataTable dt = new Application().OpenWorkbook(Book("<si><r><t>Na</t></r><r><rPr><b/></rPr><t>me</t></r></si><si><t>Ada</t></si>", "S", Sheet("A1:A2", rows))).Worksheets["S"].GetData();
+
+            Assert.Equal(new object[] { "Name", "Ada" }, dt.Rows.Cast<DataRow>().Select(r => r[0]));
+        }
     }
 }

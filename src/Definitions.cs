@@ -99,13 +99,17 @@ namespace REDOX
             {
                 DataRow dtRow = dt.NewRow();
                 XmlNodeList cells = row.GetElementsByTagName("c");
+                int colNumber = 0;
 
                 foreach (var c in cells)
                 {
                     cell = (XmlElement)c;
+                    string colID = cell.HasAttribute("r") ? GetColumnID(cell) : GetExcelColumnName(colNumber + 1);
+                    colNumber = GetExcelColumnNumber(colID);
+                    if (!dt.Columns.Contains(colID)) dt.Columns.Add(colID);
                     try
                     {
-                        dtRow[GetColumnID(cell)] = GetCellValue(cell);
+                        dtRow[colID] = GetCellValue(cell);
                     }
                     catch { }
                 }
@@ -134,7 +138,7 @@ namespace REDOX
 
         private string GetCellValue(XmlElement cell)
         {
-            string value = ((XmlElement)cell.GetElementsByTagName("v")[0]).InnerText;
+            string value = ((XmlElement)cell.GetElementsByTagName("v")[0])?.InnerText;
 
             string result = value;
             string vType = "n";
@@ -162,6 +166,9 @@ namespace REDOX
                     break;
                 case "b":
                     result = value == "0" ? "False" : "True";
+                    break;
+                case "inlineStr":
+                    result = cell.InnerText;
                     break;
                 case "n":
                     {
@@ -251,7 +258,7 @@ namespace REDOX
             ZipEntry entry = null;
             Files.Clear();
 
-            ZipFile zf = ZipFile.Read(FilePath);
+            using ZipFile zf = ZipFile.Read(FilePath);
             foreach (ZipEntry e in zf)
             {
                 entry = e;
@@ -302,7 +309,7 @@ namespace REDOX
                             wsxdoc.XmlResolver = null;
                             wsxdoc.LoadXml(xml);
 
-                            string wsDimension = ((XmlElement)wsxdoc.GetElementsByTagName("dimension")[0]).GetAttribute("ref");
+                            string wsDimension = ((XmlElement)wsxdoc.GetElementsByTagName("dimension")[0])?.GetAttribute("ref") ?? "";
                             ws.Dimension = wsDimension;
                             ws.Rows = wsxdoc.GetElementsByTagName("row");
                             ws.Parent = wb;

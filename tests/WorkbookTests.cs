@@ -47,22 +47,24 @@ namespace REDOX.Tests
         [Fact]
         public void OpenWorkbookGivesSheetsByNameAndSharedStrings()
         {
-            Workbook wb = new Application().OpenWorkbook(Book("<si><t>Name</t></si><si><t>Ada</t></si>", "First", Sheet("A1:B2", ""), "Second", Sheet("A1:C3", "")));
+            string path = Book("<si><t>Name</t></si><si><t>Ada</t></si>", "First", Sheet("A1:B2", ""), "Second", Sheet("A1:C3", ""));
+            Workbook wb = new Application().OpenWorkbook(path);
 
             Assert.Equal("A1:B2", wb.Worksheets["First"].Dimension);
             Assert.Equal("A1:C3", wb.Worksheets["Second"].Dimension);
             Assert.Equal(new[] { "Name", "Ada" }, wb.SharedStrings.Values);
+            File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
 
         [Fact]
         public void GetDataReadsEachKindOfCell()
         {
             string row = "<row><c r=\"A1\" t=\"s\"><v>0</v></c><c r=\"B1\" t=\"b\"><v>1</v></c><c r=\"C1\" t=\"b\"><v>0</v></c><c r=\"D1\"><v>2.5</v></c>"
-                + "<c r=\"E1\" s=\"1\"><v>45000</v></c><c r=\"F1\" s=\"2\"><v>45001.5</v></c><c r=\"G1\" s=\"3\"><v>1.25</v></c></row>";
-            DataTable dt = new Application().OpenWorkbook(Book("<si><t>Ada</t></si>", "S", Sheet("A1:G1", row))).Worksheets["S"].GetData();
+                + "<c r=\"E1\" s=\"1\"><v>45000</v></c><c r=\"F1\" s=\"2\"><v>45001.5</v></c><c r=\"G1\" s=\"3\"><v>1.25</v></c><c r=\"H1\" t=\"inlineStr\"><is><t>Bob</t></is></c><c><v>7</v></c><c r=\"J1\" s=\"1\"/></row>";
+            DataTable dt = new Application().OpenWorkbook(Book("<si><t>Ada</t></si>", "S", Sheet("A1:J1", row))).Worksheets["S"].GetData();
 
-            Assert.Equal("ABCDEFG", string.Concat(dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName)));
-            Assert.Equal(new object[] { "Ada", "True", "False", "2.5", DateTime.FromOADate(45000).ToString("g"), DateTime.FromOADate(45001.5).ToString("g"), "1.25" }, dt.Rows[0].ItemArray);
+            Assert.Equal("ABCDEFGHIJ", string.Concat(dt.Columns.Cast<DataColumn>().Select(c => c.ColumnName)));
+            Assert.Equal(new object[] { "Ada", "True", "False", "2.5", DateTime.FromOADate(45000).ToString("g"), DateTime.FromOADate(45001.5).ToString("g"), "1.25", "Bob", "7", DBNull.Value }, dt.Rows[0].ItemArray);
         }
 
         [Fact]
@@ -76,11 +78,13 @@ namespace REDOX.Tests
         }
 
         [Fact]
-        public void SheetOfOneCellDimensionGivesNoColumns()
+        public void SheetOfOneCellDimensionOrNoneGivesColumnsOfItsCells()
         {
-            DataTable dt = new Application().OpenWorkbook(Book("", "S", Sheet("A1", ""))).Worksheets["S"].GetData();
+            Workbook wb = new Application().OpenWorkbook(Book("", "Empty", Sheet("A1", ""), "One", Sheet("A1", "<row><c r=\"A1\"><v>5</v></c></row>"), "None", "<worksheet><sheetData><row><c r=\"B1\"><v>6</v></c></row></sheetData></worksheet>"));
 
-            Assert.Empty(dt.Columns);
+            Assert.Empty(wb.Worksheets["Empty"].GetData().Columns);
+            Assert.Equal(new object[] { "5" }, wb.Worksheets["One"].GetData().Rows[0].ItemArray);
+            Assert.Equal(new object[] { "6" }, wb.Worksheets["None"].GetData().Rows[0].ItemArray);
         }
 
         [Fact]

@@ -175,7 +175,7 @@ namespace REDOX
                         try
                         {
                             if (this.Parent.IsDateFormat[cIndex] == true)
-                                result = DateTime.FromOADate(double.Parse(value)).ToString("g");
+                                result = DateTime.FromOADate(double.Parse(value, System.Globalization.CultureInfo.InvariantCulture)).ToString("g");
                         }
                         catch { }
                         break;
@@ -295,7 +295,7 @@ namespace REDOX
                 string Type = e.GetAttribute("Type");
                 Type = Type.Substring(Type.LastIndexOf("/") + 1);
                 string Target = e.GetAttribute("Target");
-                string xml = GetPartXML("xl/" + Target);
+                string xml = GetPartXML(Uri.UnescapeDataString(new Uri(new Uri("file:///xl/"), Target).AbsolutePath).Substring(1));
 
                 switch (Type)
                 {
@@ -323,6 +323,9 @@ namespace REDOX
                             XmlDocument ssxdoc = new XmlDocument();
                             ssxdoc.XmlResolver = null;
                             ssxdoc.LoadXml(xml);
+
+                            XmlNodeList phonetics = ssxdoc.GetElementsByTagName("rPh");
+                            while (phonetics.Count > 0) phonetics[0].ParentNode.RemoveChild(phonetics[0]);
 
                             XmlNodeList nodeSStrings = ssxdoc.GetElementsByTagName("si");
 

@@ -1,6 +1,7 @@
 using Ionic.Zip;
 using System;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -23,14 +24,14 @@ namespace REDOX.Tests
         {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xlsx");
             string sheets = "";
-            string rels = "<Relationship Id=\"rS\" Type=\"x/sharedStrings\" Target=\"sharedStrings.xml\"/><Relationship Id=\"rT\" Type=\"x/styles\" Target=\"styles.xml\"/>";
+            string rels = "<Relationship Id=\"rS\" Type=\"x/sharedStrings\" Target=\"sharedStrings.xml\"/><Relationship Id=\"rT\" Type=\"x/styles\" Target=\"styles.xml\"/><Relationship Id=\"rC\" Type=\"x/customXml\" Target=\"../customXml/item1.xml\"/>";
 
             using (ZipFile zf = new ZipFile())
             {
                 for (int i = 0; i < Sheets.Length; i += 2)
                 {
                     sheets += "<sheet name=\"" + Sheets[i] + "\" r:id=\"r" + i + "\"/>";
-                    rels += "<Relationship Id=\"r" + i + "\" Type=\"x/worksheet\" Target=\"sheet" + i + ".xml\"/>";
+                    rels += "<Relationship Id=\"r" + i + "\" Type=\"x/worksheet\" Target=\"" + (i == 0 ? "/xl/" : "") + "sheet" + i + ".xml\"/>";
                     zf.AddEntry("xl/sheet" + i + ".xml", Sheets[i + 1]);
                 }
 
@@ -38,6 +39,7 @@ namespace REDOX.Tests
                 zf.AddEntry("xl/_rels/workbook.xml.rels", "<Relationships>" + rels + "</Relationships>");
                 zf.AddEntry("xl/sharedStrings.xml", "<sst>" + SharedStrings + "</sst>");
                 zf.AddEntry("xl/styles.xml", Styles);
+                zf.AddEntry("customXml/item1.xml", "<root/>");
                 zf.Save(path);
             }
 
@@ -59,6 +61,7 @@ namespace REDOX.Tests
         [Fact]
         public void GetDataReadsEachKindOfCell()
         {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             string row = "<row><c r=\"A1\" t=\"s\"><v>0</v></c><c r=\"B1\" t=\"b\"><v>1</v></c><c r=\"C1\" t=\"b\"><v>0</v></c><c r=\"D1\"><v>2.5</v></c>"
                 + "<c r=\"E1\" s=\"1\"><v>45000</v></c><c r=\"F1\" s=\"2\"><v>45001.5</v></c><c r=\"G1\" s=\"3\"><v>1.25</v></c><c r=\"H1\" t=\"inlineStr\"><is><t>Bob</t></is></c><c><v>7</v></c><c r=\"J1\" s=\"1\"/></row>";
             DataTable dt = new Application().OpenWorkbook(Book("<si><t>Ada</t></si>", "S", Sheet("A1:J1", row))).Worksheets["S"].GetData();
@@ -103,7 +106,7 @@ namespace REDOX.Tests
         public void SharedStringOfSeveralRunsIsOneString()
         {
             string rows = "<row><c r=\"A1\" t=\"s\"><v>0</v></c></row><row><c r=\"A2\" t=\"s\"><v>1</v></c></row>";
-            DataTable dt = new Application().OpenWorkbook(Book("<si><r><t>Na</t></r><r><rPr><b/></rPr><t>me</t></r></si><si><t>Ada</t></si>", "S", Sheet("A1:A2", rows))).Worksheets["S"].GetData();
+            DataTable dt = new Application().OpenWorkbook(Book("<si><r><t>Na</t></r><r><rPr><b/></rPr><t>me</t></r></si><si><t>Ada</t><rPh sb=\"0\" eb=\"3\"><t>エイダ</t></rPh></si>", "S", Sheet("A1:A2", rows))).Worksheets["S"].GetData();
 
             Assert.Equal(new object[] { "Name", "Ada" }, dt.Rows.Cast<DataRow>().Select(r => r[0]));
         }

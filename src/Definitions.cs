@@ -64,14 +64,12 @@ namespace REDOX
 
         private void LoadColumns()
         {
-            string dimension = this.Dimension;
-            string[] corners = dimension.Split(':');
+            string[] corners = this.Dimension.Split(':');
 
             if (corners.Length != 2) return;
 
-            string endCorner = corners[1];
             string startCorner = Regex.Replace(corners[0], @"[\d-]", string.Empty);
-            endCorner = Regex.Replace(endCorner, @"[\d-]", string.Empty);
+            string endCorner = Regex.Replace(corners[1], @"[\d-]", string.Empty);
 
             int startIndex = GetExcelColumnNumber(startCorner);
             int endIndex = GetExcelColumnNumber(endCorner);
@@ -93,17 +91,14 @@ namespace REDOX
             dt.Clear();
             LoadColumns();
 
-            XmlElement cell = null;
-
             foreach (XmlElement row in Rows)
             {
                 DataRow dtRow = dt.NewRow();
                 XmlNodeList cells = row.GetElementsByTagName("c");
                 int colNumber = 0;
 
-                foreach (var c in cells)
+                foreach (XmlElement cell in cells)
                 {
-                    cell = (XmlElement)c;
                     string colID = cell.HasAttribute("r") ? GetColumnID(cell) : GetExcelColumnName(colNumber + 1);
                     colNumber = GetExcelColumnNumber(colID);
                     if (!dt.Columns.Contains(colID)) dt.Columns.Add(colID);
@@ -138,7 +133,7 @@ namespace REDOX
 
         private string GetCellValue(XmlElement cell)
         {
-            string value = ((XmlElement)cell.GetElementsByTagName("v")[0])?.InnerText;
+            string value = cell.GetElementsByTagName("v")[0]?.InnerText;
 
             string result = value;
             string vType = "n";
@@ -255,13 +250,11 @@ namespace REDOX
             Workbook wb = new Workbook();
             Dictionary<string, string> sheetdefs = new Dictionary<string, string>();
 
-            ZipEntry entry = null;
             Files.Clear();
 
             using ZipFile zf = ZipFile.Read(FilePath);
-            foreach (ZipEntry e in zf)
+            foreach (ZipEntry entry in zf)
             {
-                entry = e;
                 Files.Add(entry.FileName, entry);
             }
 
@@ -273,10 +266,8 @@ namespace REDOX
             xdoc.LoadXml(GetPartXML("xl/workbook.xml"));
             XmlNodeList coll = xdoc.GetElementsByTagName("sheet");
 
-            foreach (var c in coll)
+            foreach (XmlElement e in coll)
             {
-                XmlElement e = (XmlElement)c;
-
                 string sId = e.GetAttribute("r:id");
                 string sName = e.GetAttribute("name");
                 sheetdefs.Add(sId, sName);
@@ -287,10 +278,8 @@ namespace REDOX
             xdoc.LoadXml(GetPartXML("xl/_rels/workbook.xml.rels"));
             coll = xdoc.GetElementsByTagName("Relationship");
 
-            foreach (var c in coll)
+            foreach (XmlElement e in coll)
             {
-                XmlElement e = (XmlElement)c;
-
                 string ID = e.GetAttribute("Id");
                 string Type = e.GetAttribute("Type");
                 Type = Type.Substring(Type.LastIndexOf("/") + 1);
@@ -331,9 +320,9 @@ namespace REDOX
 
                             long index = 0;
 
-                            foreach (var nodeSString in nodeSStrings)
+                            foreach (XmlElement nodeSString in nodeSStrings)
                             {
-                                wb.SharedStrings.Add(index.ToString(), ((XmlElement)nodeSString).InnerText);
+                                wb.SharedStrings.Add(index.ToString(), nodeSString.InnerText);
                                 index++;
                             }
 
@@ -348,9 +337,8 @@ namespace REDOX
 
                             XmlNodeList numFmtNodes = sxdoc.GetElementsByTagName("numFmt");
 
-                            foreach (var c2 in numFmtNodes)
+                            foreach (XmlElement numFmt in numFmtNodes)
                             {
-                                XmlElement numFmt = (XmlElement)c2;
                                 string formatID = numFmt.GetAttribute("numFmtId");
                                 string formatCode = numFmt.GetAttribute("formatCode");
 
@@ -364,9 +352,8 @@ namespace REDOX
 
                             long cellXfIndex = 0;
 
-                            foreach (var c2 in cellXfNodes)
+                            foreach (XmlElement cellXf in cellXfNodes)
                             {
-                                XmlElement cellXf = (XmlElement)c2;
                                 NumberFormatReference numFmtRef = new NumberFormatReference();
 
                                 numFmtRef.ID = cellXfIndex.ToString();

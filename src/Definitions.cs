@@ -146,11 +146,11 @@ namespace REDOX
 
             if (vType == "") vType = "n";
 
-            string cIndex = "";
+            string styleIndex = "";
 
             try
             {
-                cIndex = cell.GetAttribute("s");
+                styleIndex = cell.GetAttribute("s");
             }
             catch { }
 
@@ -169,7 +169,7 @@ namespace REDOX
                     {
                         try
                         {
-                            if (this.Parent.IsDateFormat[cIndex] == true)
+                            if (this.Parent.IsDateFormat[styleIndex] == true)
                                 result = DateTime.FromOADate(double.Parse(value, System.Globalization.CultureInfo.InvariantCulture)).ToString("g");
                         }
                         catch { }

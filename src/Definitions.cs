@@ -342,7 +342,7 @@ namespace REDOX
                                 string formatID = numFmt.GetAttribute("numFmtId");
                                 string formatCode = numFmt.GetAttribute("formatCode");
 
-                                if (formatCode.Contains("m") && formatCode.Contains("m") && formatCode.Contains("m"))
+                                if (formatCode.Contains("m"))
                                     wb.DateFormats.Add(formatID, formatCode);
                                 else
                                     wb.NumberFormats.Add(formatID, formatCode);

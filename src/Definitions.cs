@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml;
 
@@ -313,8 +314,8 @@ namespace REDOX
                             ssxdoc.XmlResolver = null;
                             ssxdoc.LoadXml(xml);
 
-                            XmlNodeList phonetics = ssxdoc.GetElementsByTagName("rPh");
-                            while (phonetics.Count > 0) phonetics[0].ParentNode.RemoveChild(phonetics[0]);
+                            foreach (XmlNode phonetic in ssxdoc.GetElementsByTagName("rPh").Cast<XmlNode>().ToList())
+                                phonetic.ParentNode.RemoveChild(phonetic);
 
                             XmlNodeList nodeSStrings = ssxdoc.GetElementsByTagName("si");
 
